@@ -39,6 +39,7 @@ namespace Melretro.Windows.HyperVVhd.Console
                     {
                         WriteLine(@"-f must be specified when attaching, detaching or browsing a VHD file.");
                         show_help_screen(parser);
+                        return;
                     }
                 }
 
@@ -110,7 +111,6 @@ namespace Melretro.Windows.HyperVVhd.Console
                         any_disks = true;
 
                         System.Console.ForegroundColor = ConsoleColor.Green;
-                        Write(@"File: ");
                         WriteLine("File: {0}\t{1}", disk.FileName, disk.SizeFormatted);
 
                         foreach (VhdVolume volume in disk.VhdVolumes)

@@ -124,6 +124,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     {
                         MessageBox.Show(this, "-f must be specified when attaching, detaching or browsing a VHD file.", Assembly.GetExecutingAssembly().GetName().Name, MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
                         showUsage(parser);
+                        return;
                     }
                 }
 
@@ -742,7 +743,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             // Adding is offered only for a selected volume that shows no mount point. Changing is
             // offered only for drive letters, because the change dialog opens in DriveLetter mode.
             this.mnuCtxVolumeAddMountPoint.Enabled = (lstVolume.SelectedItems.Count > 0 && this._SelectedMountPoint == null);
-            this.mnuCtxVolumeChangeMountPoint.Enabled = (this._SelectedMountPoint != null && this._SelectedMountPoint.MountPointType == MountPointType.DriveLetter);
+            this.mnuCtxVolumeChangeMountPoint.Enabled = (this._SelectedMountPoint != null && this._SelectedMountPoint.MountPointType == MountPointType.Drive);
         }
 
         /// <summary>
@@ -1301,6 +1302,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             this.pictureBox1.Size = new System.Drawing.Size(75, 24);
             this.pictureBox1.TabIndex = 5;
             this.pictureBox1.TabStop = false;
+            this.pictureBox1.Click += new System.EventHandler(this.picBanner_Click);
             // 
             // frmAttach
             // 

@@ -34,8 +34,8 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                 return new VhdMountPoint()
                 {
                     MountPointType = rdoDriveLetter.Checked ?
-                                     MountPointType.DriveLetter :
-                                     MountPointType.FolderName,
+                                     MountPointType.Drive :
+                                     MountPointType.Folder,
                     MountPointDeviceId = selectedMountPoint,
                     MountPointName = selectedMountPoint
                 };
