@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Diagnostics;
 using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Melretro.HyperVVhd.Tests
@@ -100,6 +103,80 @@ namespace Melretro.HyperVVhd.Tests
             Assert.True(output.IndexOf(message) < output.IndexOf("Usage:"));
             Assert.Contains("-f, --file", output);
             Assert.DoesNotContain("Object reference", output);
+        }
+
+        [Fact]
+        public void RegisterWritesTheShellCommandsFromTheInstallLocation()
+        {
+            const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Belvofen-VHD-Explorer";
+            Dialogs.OnUiThread(() =>
+            {
+                using (var dialogs = new Dialogs())
+                {
+                    Run("-r");
+                    Assert.Equal(new[] { "Could not open the registry for adding shell extensions" }, dialogs.Texts);
+                }
+            });
+
+            try
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(Uninstall))
+                {
+                    key.SetValue("InstallLocation", _Host.Folder);
+                }
+
+                Run("-r");
+
+                foreach (string verb in new[] { "Attach -s -a", "Detach -s -d", "Explore -s -e" })
+                {
+                    using (var command = Registry.ClassesRoot.OpenSubKey(@".vhd\shell\VHD " + verb.Substring(0, verb.IndexOf(' ')) + @"\Command"))
+                    {
+                        Assert.Equal(_Host.Folder + @"\BelvoFen Hyper-V VHD Console" + verb.Substring(verb.IndexOf(' ')) + @" -f ""%1""", command.GetValue(""));
+                    }
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(Uninstall, false);
+                Registry.ClassesRoot.DeleteSubKeyTree(".vhd", false);
+            }
+        }
+
+        [Fact]
+        public void ShellSwitchWaitsForAKeyWhenItsOutputStartsTheTerminal()
+        {
+            string vhd = _Host.Vhd("a.vhd", "NTFS");
+            string exe = Assembly.Load("BelvoFen Hyper-V VHD Console").Location;
+            string socket = Path.GetFileName(_Host.Folder);
+            Func<string, string> tmux = arguments =>
+            {
+                var process = Process.Start(new ProcessStartInfo("tmux", "-L " + socket + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            };
+            Func<string, bool> screenShows = text =>
+            {
+                for (int i = 0; i < 100 && !tmux("capture-pane -p -t t").Contains(text); i++)
+                {
+                    Thread.Sleep(200);
+                }
+                return tmux("capture-pane -p -t t").Contains(text);
+            };
+
+            try
+            {
+                tmux("new-session -d -s t -x 120 -y 20 \"mono '" + exe + "' -s -a -f '" + vhd + "'; echo EXITED; sleep 60\"");
+                Assert.True(screenShows("hit key to exit..."));
+                Assert.DoesNotContain("EXITED", tmux("capture-pane -p -t t"));
+
+                tmux("send-keys -t t Enter");
+                Assert.True(screenShows("EXITED"));
+            }
+            finally
+            {
+                tmux("kill-server");
+            }
         }
 
         [Fact]
