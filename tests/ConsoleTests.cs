@@ -86,6 +86,10 @@ namespace Melretro.HyperVVhd.Tests
             string list = Run("-l");
             Assert.Contains("File: \\" + first.Replace('/', '\\') + "\t4 MB\n\tVolume: DATA\tDisk #1, Partition #0\t1024 KB\n\t\tMount Point: D:\\\n", list);
             Assert.Contains("File: \\" + second.Replace('/', '\\') + "\t4 MB\n\tVolume: \tDisk #2, Partition #0\t1024 KB\n", list);
+
+            var longOutput = System.Threading.Tasks.Task.Run(() => Melretro.Shared.HyperVVhd.Utility.ExecuteLocalNtCommand("seq 20000"));
+            Assert.True(longOutput.Wait(30000));
+            Assert.EndsWith("\n20000\n", longOutput.Result);
         }
 
         [Theory]
@@ -131,7 +135,7 @@ namespace Melretro.HyperVVhd.Tests
                 {
                     using (var command = Registry.ClassesRoot.OpenSubKey(@".vhd\shell\VHD " + verb.Substring(0, verb.IndexOf(' ')) + @"\Command"))
                     {
-                        Assert.Equal(_Host.Folder + @"\BelvoFen Hyper-V VHD Console" + verb.Substring(verb.IndexOf(' ')) + @" -f ""%1""", command.GetValue(""));
+                        Assert.Equal(@"""" + _Host.Folder + @"\BelvoFen Hyper-V VHD Console""" + verb.Substring(verb.IndexOf(' ')) + @" -f ""%1""", command.GetValue(""));
                     }
                 }
             }

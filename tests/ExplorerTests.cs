@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Melretro.Shared.HyperVVhd;
 using Xunit;
 
 namespace Melretro.HyperVVhd.Tests
@@ -138,16 +139,22 @@ namespace Melretro.HyperVVhd.Tests
         {
             Dialogs.OnUiThread(() =>
             {
-                Attached(_Host.Vhd("a.vhd", "NTFS"));
+                string vhd = _Host.Vhd("a.vhd", "NTFS");
+                Attached(vhd);
                 Start();
                 SelectFirstDisk();
 
-                using (var dialogs = new Dialogs(Dialogs.Click("No"), Dialogs.Click("Yes")))
+                using (var dialogs = new Dialogs(Dialogs.Click("No"), Dialogs.Click("Yes"), Dialogs.Click("OK"), Dialogs.Click("Yes")))
                 {
                     Call("mnuDetach_Click");
                     Assert.Equal(1, Disks.Items.Count);
+                    VhdInfo.DetachVhdFileOnly(vhd);
                     Call("mnuDetach_Click");
-                    Assert.StartsWith("Are you sure you want to detach", dialogs.Texts[1]);
+                    Assert.Equal("The virtual disk is not attached.", dialogs.Texts[2]);
+                    Assert.Equal(1, Disks.Items.Count);
+                    VhdInfo.AttachVhdFileOnly(vhd);
+                    Call("mnuDetach_Click");
+                    Assert.StartsWith("Are you sure you want to detach", dialogs.Texts[3]);
                 }
                 Assert.Empty(Disks.Items);
                 Dialogs.Pump(() => _Host.State("disks") == string.Empty);
@@ -186,6 +193,13 @@ namespace Melretro.HyperVVhd.Tests
                 }
                 Assert.Equal(string.Empty, Volumes.Items[0].SubItems[2].Text);
                 Assert.Equal(string.Empty, _Host.State("mounts"));
+
+                var volume = new VhdInfo().VhdDisks.Single().VhdVolumes.Single();
+                volume.AddMountPoint(new VhdMountPoint { MountPointType = MountPointType.Drive, MountPointName = "E:\\" });
+                var listed = volume.VhdMountPoints.Single();
+                volume.AddMountPoint(new VhdMountPoint { MountPointType = MountPointType.Drive, MountPointName = "F:\\" });
+                listed.Delete();
+                Assert.Equal("F:\\", volume.VhdMountPoints.Single().MountPointName);
             });
         }
 
@@ -234,11 +248,12 @@ namespace Melretro.HyperVVhd.Tests
 
                 Disks.Items.Add(new ListViewItem(new[] { "z", "12 MB" }));
                 Disks.Items.Add(new ListViewItem(new[] { "y", "3 MB" }));
+                Disks.Items.Add(new ListViewItem(new[] { "x", "512 KB" }));
                 var click = _Form.GetType().GetMethod("lstVHD_ColumnClick", Private);
                 click.Invoke(_Form, new object[] { this, new ColumnClickEventArgs(1) });
-                Assert.Equal(new[] { "y", first, "z" }, Disks.Items.Cast<ListViewItem>().Select(i => i.Text));
+                Assert.Equal(new[] { "x", "y", first, "z" }, Disks.Items.Cast<ListViewItem>().Select(i => i.Text));
                 click.Invoke(_Form, new object[] { this, new ColumnClickEventArgs(1) });
-                Assert.Equal(new[] { "z", first, "y" }, Disks.Items.Cast<ListViewItem>().Select(i => i.Text));
+                Assert.Equal(new[] { "z", first, "y", "x" }, Disks.Items.Cast<ListViewItem>().Select(i => i.Text));
             });
         }
 
@@ -304,6 +319,17 @@ namespace Melretro.HyperVVhd.Tests
             write.Invoke(null, new object[] { new InvalidOperationException("logged " + _Host.Folder) });
 
             Assert.Contains("Error - System.InvalidOperationException: logged " + _Host.Folder, File.ReadAllText(log));
+
+            var repeat = Explorer.GetType("Melretro.Windows.HyperVVhd.Explorer.Logger").GetMethod("Write", new[] { typeof(string), typeof(System.Diagnostics.EventLogEntryType), typeof(bool) });
+            for (int i = 0; i < 7; i++)
+            {
+                repeat.Invoke(null, new object[] { "first " + _Host.Folder, System.Diagnostics.EventLogEntryType.Warning, true });
+                repeat.Invoke(null, new object[] { "second " + _Host.Folder, System.Diagnostics.EventLogEntryType.Warning, true });
+            }
+            Explorer.GetType("Melretro.Windows.HyperVVhd.Explorer.Logger").GetMethod("DomainCloseHandler", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { null, EventArgs.Empty });
+
+            Assert.Contains("occurred 2 times in the past 0 minutes.\n\nfirst " + _Host.Folder, File.ReadAllText(log));
+            Assert.Contains("occurred 2 times in the past 0 minutes.\n\nsecond " + _Host.Folder, File.ReadAllText(log));
         }
     }
 }

@@ -33,16 +33,17 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             String nameY = itemY.SubItems[SortColumn].Text;
             // Text containing kb, mb, gb or Bytes, in any case, counts as a size. The unit is
             // stripped and the rest is parsed as a decimal under the current culture, so "1,024
-            // KB" gives 1024 where the comma groups thousands.
+            // KB" gives 1024 where the comma groups thousands; the unit then scales it to bytes.
             Regex sizeCheck = new Regex( "(kb|mb|gb|Bytes)", RegexOptions.IgnoreCase );
+            String[] units = { "BYTES", "KB", "MB", "GB" };
 
             // If it is a Size of File
             // update the variable nameX with the file size
             if( sizeCheck.IsMatch( nameX ) )
             {
                 // Convert the size of the File item in the List box into a long Number
-                Decimal itemX_value = Decimal.Parse( sizeCheck.Replace( nameX, String.Empty ), CultureInfo.CurrentCulture );
-                Decimal itemY_value = Decimal.Parse( sizeCheck.Replace( nameY, String.Empty ), CultureInfo.CurrentCulture );
+                Decimal itemX_value = Decimal.Parse( sizeCheck.Replace( nameX, String.Empty ), CultureInfo.CurrentCulture ) * ( Decimal )Math.Pow( 1024, Array.IndexOf( units, sizeCheck.Match( nameX ).Value.ToUpperInvariant() ) );
+                Decimal itemY_value = Decimal.Parse( sizeCheck.Replace( nameY, String.Empty ), CultureInfo.CurrentCulture ) * ( Decimal )Math.Pow( 1024, Array.IndexOf( units, sizeCheck.Match( nameY ).Value.ToUpperInvariant() ) );
                 compareResult = ObjectCompare.Compare( itemX_value, itemY_value );
             }
             else

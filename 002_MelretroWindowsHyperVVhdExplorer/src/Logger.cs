@@ -7,6 +7,7 @@ using System.Text;
 using System.Globalization;
 using System.Threading;
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 
 namespace Melretro.Windows.HyperVVhd.Explorer
 {
@@ -193,13 +194,22 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             }
             catch( Exception exception )
             {
-                // Failures here go to the file only.
-                WriteToFile( exception.Message, EventLogEntryType.Error );
+                // Failures here go to the file only. When that write fails too, the failure is
+                // dropped, so that logging never throws into its caller.
+                try
+                {
+                    WriteToFile( exception.Message, EventLogEntryType.Error );
+                }
+                catch
+                {
+                }
             }
         }
         #endregion
 
         #region Private Methods
+        // One thread at a time, so that two writers neither collide on the file nor both create it.
+        [MethodImpl( MethodImplOptions.Synchronized )]
         private static void WriteToFile( String message, EventLogEntryType logEntryType )
         {
             const String DataFormat = "{0}: {1} - {2}";
@@ -245,7 +255,8 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     validEntries = Hashtable.Synchronized( new Hashtable() );
                     entry = null;
 
-                    foreach( Int32 key in _LoggingCache.Keys )
+                    // The keys are copied, as writing a summary adds its own entry to the cache.
+                    foreach( Int32 key in new ArrayList( _LoggingCache.Keys ) )
                     {
                         entry = _LoggingCache[key] as Entry;
 

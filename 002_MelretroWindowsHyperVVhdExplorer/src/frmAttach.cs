@@ -162,7 +162,10 @@ namespace Melretro.Windows.HyperVVhd.Explorer
 
                 if (arguments.Version)
                 {
-                    new frmAbout().ShowDialog(this);
+                    using (frmAbout about = new frmAbout())
+                    {
+                        about.ShowDialog(this);
+                    }
                 }
 
                 if (arguments.Register)
@@ -227,7 +230,20 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             {
                 this.Cursor = Cursors.WaitCursor;
 
-                this._VhdInfo.VhdDisk(lstVHD.SelectedItems[0].Text).Detach();
+                try
+                {
+                    this._VhdInfo.VhdDisk(lstVHD.SelectedItems[0].Text).Detach();
+                }
+                catch (Exception ex)
+                {
+                    // A failed detach keeps the row and shows why.
+                    Logger.Write(ex);
+                    this.Cursor = Cursors.Default;
+
+                    MessageBox.Show(this, ex.Message, Assembly.GetExecutingAssembly().GetName().Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+
                 this.lstVHD.Items.Remove(this.lstVHD.SelectedItems[0]);
                 // The shown volumes belonged to the detached disk. After this clear there are no
                 // rows, so the next line disables adding a mount point.
@@ -367,7 +383,10 @@ namespace Melretro.Windows.HyperVVhd.Explorer
         /// <param name="e">The <see cref="System.EventArgs"/> instance containing the event data.</param>
         private void mnuAbout_Click(object sender, EventArgs e)
         {
-            new frmAbout().ShowDialog(this);
+            using (frmAbout about = new frmAbout())
+            {
+                about.ShowDialog(this);
+            }
         }
 
         /// <summary>
@@ -421,6 +440,13 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     // Selecting the first disk starts its volume load through
                     // lstVHD_SelectedIndexChanged.
                     lstVHD.Items[0].Selected = true;
+                }
+
+                // A file given with -e before the list was filled has its row selected now.
+                if (this._ExploreArguments != null)
+                {
+                    this.Explore(this._ExploreArguments);
+                    this._ExploreArguments = null;
                 }
             };
 
@@ -662,6 +688,9 @@ namespace Melretro.Windows.HyperVVhd.Explorer
         /// <param name="arguments">The arguments.</param>
         private void Explore(Arguments arguments)
         {
+            // Kept until a row matches: at start, or after an attach, the list is filled only
+            // later, and PopulateVhdInformation then tries again.
+            this._ExploreArguments = arguments;
             foreach (ListViewItem item in this.lstVHD.Items)
             {
                 // Matches the full path against the Path column ignoring case. Only rows already
@@ -669,6 +698,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                 if (string.Compare(arguments.File.FullName, item.SubItems[0].Text, true, CultureInfo.CurrentCulture) == 0)
                 {
                     item.Selected = true;
+                    this._ExploreArguments = null;
                     break;
                 }
             }
@@ -786,6 +816,8 @@ namespace Melretro.Windows.HyperVVhd.Explorer
 
             if (dlgMount.ShowDialog(this) == DialogResult.OK)
             {
+                VhdMountPoint previousMountPoint = this._SelectedMountPoint;
+
                 /* delete existing mount point */
                 this._SelectedMountPoint.Delete();
 
@@ -803,6 +835,10 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     Logger.Write(ex);
 
                     MessageBox.Show(this, ex.Message, Assembly.GetExecutingAssembly().GetName().Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+                    // The previous mount point is put back, so the volume keeps the one the list shows.
+                    this._SelectedMountPoint = previousMountPoint;
+                    this._SelectedVhdVolume.AddMountPoint(previousMountPoint);
                 }
             }
 
@@ -1357,6 +1393,10 @@ namespace Melretro.Windows.HyperVVhd.Explorer
 
         ReadOnlyCollection<string> _CommandLineArgs;
         string[] _Args;
+        /// <summary>
+        /// The -e arguments whose file has no row yet.
+        /// </summary>
+        Arguments _ExploreArguments;
 
         ListViewColumnSorter _VHDColumnSorter;
         ListViewColumnSorter _VolumeColumnSorter;

@@ -131,7 +131,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                                  MessageBoxButtons.OK, MessageBoxIcon.Error );
             }
             else if( ( rdoFolder.Checked ) &&
-                     ( Directory.GetFiles( txtFolder.Text ).Length != 0 ) )
+                     ( Directory.GetFileSystemEntries( txtFolder.Text ).Length != 0 ) )
             {
                 this.DialogResult = DialogResult.None;
                 MessageBox.Show( this, "The directory is not empty.",

@@ -123,18 +123,19 @@ namespace Melretro.Shared.HyperVVhd
                     Verb = "runas"
                 };
 
-                Process p = Process.Start(processStartInfo);
+                using Process p = Process.Start(processStartInfo);
 
-                // Busy waits until exit before reading the streams; output larger than the pipe
-                // buffer would block the child and this loop would never end.
+                // Both streams are read to their end, standard error in the background, before
+                // waiting for exit, so output larger than a pipe buffer cannot block the child.
+                System.Threading.Tasks.Task<string> error = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd();
                 while (!p.HasExited)
                 {
                     System.Threading.Thread.Sleep(0);
                 }
 
                 // Standard error is appended after standard output, not interleaved.
-                output = p.StandardOutput.ReadToEnd();
-                output += p.StandardError.ReadToEnd();
+                output += error.Result;
             }
             return output;
         }
@@ -154,18 +155,19 @@ namespace Melretro.Shared.HyperVVhd
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Attach");
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Attach\\Command");
                 // The empty value name sets the key's default, which Explorer runs with %1
-                // replaced by the quoted file path.
-                string attachvhdfilecommand = iloc + "\\BelvoFen Hyper-V VHD Console -s -a -f \"%1\"";
+                // replaced by the quoted file path. The program's path is quoted too, as the
+                // install location and the program's name hold spaces.
+                string attachvhdfilecommand = "\"" + iloc + "\\BelvoFen Hyper-V VHD Console\" -s -a -f \"%1\"";
                 vhdextension.SetValue("", attachvhdfilecommand);
 
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Detach");
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Detach\\Command");
-                string dettachvhdfilecommand = iloc + "\\BelvoFen Hyper-V VHD Console -s -d -f \"%1\"";
+                string dettachvhdfilecommand = "\"" + iloc + "\\BelvoFen Hyper-V VHD Console\" -s -d -f \"%1\"";
                 vhdextension.SetValue("", dettachvhdfilecommand);
 
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Explore");
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Explore\\Command");
-                string explorevhdfilecommand = iloc + "\\BelvoFen Hyper-V VHD Console -s -e -f \"%1\"";
+                string explorevhdfilecommand = "\"" + iloc + "\\BelvoFen Hyper-V VHD Console\" -s -e -f \"%1\"";
                 vhdextension.SetValue("", explorevhdfilecommand);
             }
             catch (Exception)

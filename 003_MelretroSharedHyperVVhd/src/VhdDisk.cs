@@ -91,11 +91,18 @@ namespace Melretro.Shared.HyperVVhd
 
                             // Reason that we are doing a while wait here is because a few milliseconds(min) can take for the system to get ready for
                             // the mounted volume.
-                            while (VhdInfo.VolumeDeviceNames.ContainsKey(dosVolumeDeviceName) == false)
+                            bool hasVolume;
+                            DateTime deadline = DateTime.Now.AddSeconds(5);
+                            while ((hasVolume = VhdInfo.VolumeDeviceNames.ContainsKey(dosVolumeDeviceName)) == false && DateTime.Now < deadline)
                             {
-                                // Waits with no timeout until the volume appears; a partition that
-                                // never gets a volume keeps this loop running.
                                 Thread.Sleep(0);
+                            }
+
+                            // A partition that never gets a volume, such as an unformatted one, is
+                            // given up after five seconds and is not listed.
+                            if (!hasVolume)
+                            {
+                                continue;
                             }
 
                             using (var volumes = Utility.ExecuteWql(string.Format(System.Globalization.CultureInfo.CurrentCulture, "select * from Win32_Volume where DeviceId = '{0}'", VhdInfo.VolumeDeviceNames[dosVolumeDeviceName].Replace("\\", "\\\\"))))
@@ -149,9 +156,8 @@ namespace Melretro.Shared.HyperVVhd
         /// </summary>
         public void Detach()
         {
-            // The detach runs on a pool thread, so Detached is raised before the detach completes
-            // and its failure is not reported here.
-            ThreadPool.QueueUserWorkItem(o => VirtualDiskUtility.Detach(this.FileName));
+            // Detached is raised only after the detach has succeeded; a failure goes to the caller.
+            VirtualDiskUtility.Detach(this.FileName);
             if (Detached != null)
             {
                 Detached(this, new EventArgs());

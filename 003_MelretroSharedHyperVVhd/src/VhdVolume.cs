@@ -100,7 +100,7 @@ namespace Melretro.Shared.HyperVVhd
 				}
 
 				// The provided mount point name must be empty
-				string[] files = System.IO.Directory.GetFiles(mountPoint.MountPointName);
+				string[] files = System.IO.Directory.GetFileSystemEntries(mountPoint.MountPointName);
 				if (0 != files.Length)
 				{
 					throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, "The directory ({0}) is not empty.", mountPoint.MountPointName), "MountPointName");
@@ -136,10 +136,10 @@ namespace Melretro.Shared.HyperVVhd
 						};
 
 					// A deleted mount point removes itself from this cache, so later reads no
-					// longer list it.
+					// longer list it. A cache that AddMountPoint has cleared is read afresh anyway.
 					volumeMountPoint.Deleted += (sender, e ) =>
 						{
-							_VhdMountPoints.Remove(((VhdMountPoint) sender).MountPointDeviceId);
+							_VhdMountPoints?.Remove(((VhdMountPoint) sender).MountPointDeviceId);
 						};
 
 					// Add throws if the same name comes back twice.

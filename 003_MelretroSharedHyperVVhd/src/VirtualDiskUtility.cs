@@ -60,12 +60,13 @@ namespace Melretro.Shared.HyperVVhd
 				// overwrite it.
 				int lastError = Marshal.GetLastWin32Error();
 				int retries = 0;
-				// On ERROR_FILE_NOT_FOUND the call is repeated with one-second pauses, so this
-				// method can block for about five seconds.
-				while( ERROR_FILE_NOT_FOUND == lastError && retries++ < 5 )
+				// On ERROR_FILE_NOT_FOUND the call is repeated with one-second pauses, at most five
+				// times, until the device is found.
+				while( 0 == result && ERROR_FILE_NOT_FOUND == lastError && retries++ < 5 )
 				{
 					Thread.Sleep( 1000 );
 					result = NativeMethods.QueryDosDeviceW(device, dosDevice, ( uint )dosDevice.Length);
+					lastError = Marshal.GetLastWin32Error();
 				}
 
 				if (result > 0)
