@@ -330,6 +330,17 @@ namespace Melretro.HyperVVhd.Tests
 
             Assert.Contains("occurred 2 times in the past 0 minutes.\n\nfirst " + _Host.Folder, File.ReadAllText(log));
             Assert.Contains("occurred 2 times in the past 0 minutes.\n\nsecond " + _Host.Folder, File.ReadAllText(log));
+
+            File.Delete(log);
+            Directory.CreateDirectory(log);
+            try
+            {
+                write.Invoke(null, new object[] { new InvalidOperationException("unwritable " + _Host.Folder) });
+            }
+            finally
+            {
+                Directory.Delete(log);
+            }
         }
     }
 }
