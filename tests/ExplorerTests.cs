@@ -314,19 +314,20 @@ namespace Melretro.HyperVVhd.Tests
         public void LoggerWritesErrorsToTheLogFileBesideTheProgram()
         {
             string log = AppDomain.CurrentDomain.BaseDirectory + Assembly.GetEntryAssembly().GetName().Name + ".log";
-            var write = Explorer.GetType("Melretro.Windows.HyperVVhd.Explorer.Logger").GetMethod("Write", new[] { typeof(Exception) });
+            Type logger = Explorer.GetType("Melretro.Windows.HyperVVhd.Explorer.Logger");
+            var write = logger.GetMethod("Write", new[] { typeof(Exception) });
 
             write.Invoke(null, new object[] { new InvalidOperationException("logged " + _Host.Folder) });
 
             Assert.Contains("Error - System.InvalidOperationException: logged " + _Host.Folder, File.ReadAllText(log));
 
-            var repeat = Explorer.GetType("Melretro.Windows.HyperVVhd.Explorer.Logger").GetMethod("Write", new[] { typeof(string), typeof(System.Diagnostics.EventLogEntryType), typeof(bool) });
+            var repeat = logger.GetMethod("Write", new[] { typeof(string), typeof(System.Diagnostics.EventLogEntryType), typeof(bool) });
             for (int i = 0; i < 7; i++)
             {
                 repeat.Invoke(null, new object[] { "first " + _Host.Folder, System.Diagnostics.EventLogEntryType.Warning, true });
                 repeat.Invoke(null, new object[] { "second " + _Host.Folder, System.Diagnostics.EventLogEntryType.Warning, true });
             }
-            Explorer.GetType("Melretro.Windows.HyperVVhd.Explorer.Logger").GetMethod("DomainCloseHandler", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { null, EventArgs.Empty });
+            logger.GetMethod("DomainCloseHandler", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { null, EventArgs.Empty });
 
             Assert.Contains("occurred 2 times in the past 0 minutes.\n\nfirst " + _Host.Folder, File.ReadAllText(log));
             Assert.Contains("occurred 2 times in the past 0 minutes.\n\nsecond " + _Host.Folder, File.ReadAllText(log));

@@ -435,18 +435,18 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                 this.picWaitVhd.Visible = false;
                 this.lblNoVhd.Visible = (this.lstVHD.Items.Count == 0);
 
-                if (lstVHD.Items.Count > 0)
-                {
-                    // Selecting the first disk starts its volume load through
-                    // lstVHD_SelectedIndexChanged.
-                    lstVHD.Items[0].Selected = true;
-                }
-
                 // A file given with -e before the list was filled has its row selected now.
                 if (this._ExploreArguments != null)
                 {
                     this.Explore(this._ExploreArguments);
                     this._ExploreArguments = null;
+                }
+
+                if (lstVHD.Items.Count > 0 && lstVHD.SelectedItems.Count == 0)
+                {
+                    // Selecting the first disk starts its volume load through
+                    // lstVHD_SelectedIndexChanged.
+                    lstVHD.Items[0].Selected = true;
                 }
             };
 
