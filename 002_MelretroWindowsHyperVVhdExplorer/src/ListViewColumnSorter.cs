@@ -36,14 +36,15 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             // KB" gives 1024 where the comma groups thousands; the unit then scales it to bytes.
             Regex sizeCheck = new Regex( "(kb|mb|gb|Bytes)", RegexOptions.IgnoreCase );
             String[] units = { "BYTES", "KB", "MB", "GB" };
+            Func<String, Decimal> bytes = name => Decimal.Parse( sizeCheck.Replace( name, String.Empty ), CultureInfo.CurrentCulture ) * ( Decimal )Math.Pow( 1024, Array.IndexOf( units, sizeCheck.Match( name ).Value.ToUpperInvariant() ) );
 
             // If it is a Size of File
             // update the variable nameX with the file size
             if( sizeCheck.IsMatch( nameX ) )
             {
                 // Convert the size of the File item in the List box into a long Number
-                Decimal itemX_value = Decimal.Parse( sizeCheck.Replace( nameX, String.Empty ), CultureInfo.CurrentCulture ) * ( Decimal )Math.Pow( 1024, Array.IndexOf( units, sizeCheck.Match( nameX ).Value.ToUpperInvariant() ) );
-                Decimal itemY_value = Decimal.Parse( sizeCheck.Replace( nameY, String.Empty ), CultureInfo.CurrentCulture ) * ( Decimal )Math.Pow( 1024, Array.IndexOf( units, sizeCheck.Match( nameY ).Value.ToUpperInvariant() ) );
+                Decimal itemX_value = bytes( nameX );
+                Decimal itemY_value = bytes( nameY );
                 compareResult = ObjectCompare.Compare( itemX_value, itemY_value );
             }
             else
