@@ -69,7 +69,7 @@ namespace Melretro.Shared.HyperVVhd
                     // culture.
                     return string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:##.##} {1}", decimal.Divide((decimal)bytes, denominator), s);
                 }
-                denominator /= 1024;
+                denominator /= SCALE;
             }
             return "0 Bytes";
         }

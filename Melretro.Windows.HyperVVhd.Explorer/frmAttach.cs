@@ -307,7 +307,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     this.lstVHD.BeginUpdate();
 
                     _Item.Text = _VhdDisk.FileName;
-                    _Item.SubItems[1].Text = _VhdDisk.SizeFormatted;
+                    _Item.SubItems[VHDSIZECOLUMN].Text = _VhdDisk.SizeFormatted;
 
                     this.lstVHD.EndUpdate();
 
@@ -577,9 +577,9 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             {
                 this._SelectedVhdVolume = this._SelectedVhdDisk.VhdVolume(lstVolume.SelectedItems[0].Tag.ToString());
 
-                // Column 2 (Drive/Path) holds the first mount point name, or empty when there is
+                // The Drive/Path column holds the first mount point name, or empty when there is
                 // none.
-                string driveLetterOrMountPoint = lstVolume.SelectedItems[0].SubItems[2].Text;
+                string driveLetterOrMountPoint = lstVolume.SelectedItems[0].SubItems[MOUNTPOINTCOLUMN].Text;
                 if (string.IsNullOrEmpty(driveLetterOrMountPoint) == false)
                 {
                     this._SelectedMountPoint = this._SelectedVhdVolume.VhdMountPoint(driveLetterOrMountPoint);
@@ -695,7 +695,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             {
                 // Matches the full path against the Path column ignoring case. Only rows already
                 // in lstVHD can match. Selecting a row starts its volume load.
-                if (string.Compare(arguments.File.FullName, item.SubItems[0].Text, true, CultureInfo.CurrentCulture) == 0)
+                if (string.Compare(arguments.File.FullName, item.SubItems[VHDFILENAMECOLUMN].Text, true, CultureInfo.CurrentCulture) == 0)
                 {
                     item.Selected = true;
                     this._ExploreArguments = null;
@@ -748,7 +748,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     this._SelectedMountPoint = dlgMount.SelectedMountPoint;
                     this._SelectedVhdVolume.AddMountPoint(this._SelectedMountPoint);
 
-                    lstVolume.SelectedItems[0].SubItems[2].Text = this._SelectedMountPoint.MountPointName;
+                    lstVolume.SelectedItems[0].SubItems[MOUNTPOINTCOLUMN].Text = this._SelectedMountPoint.MountPointName;
                     this.SetVolumeContextMenuState();
                 }
                 catch (Exception ex)
@@ -798,7 +798,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     break;
                 }
                 
-                lstVolume.SelectedItems[0].SubItems[2].Text = (this._SelectedMountPoint != null) ? this._SelectedMountPoint.MountPointName : string.Empty;
+                lstVolume.SelectedItems[0].SubItems[MOUNTPOINTCOLUMN].Text = (this._SelectedMountPoint != null) ? this._SelectedMountPoint.MountPointName : string.Empty;
                 this.SetVolumeContextMenuState();
             }
         }
@@ -827,7 +827,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
                     this._SelectedMountPoint = dlgMount.SelectedMountPoint;
                     this._SelectedVhdVolume.AddMountPoint(this._SelectedMountPoint);
 
-                    lstVolume.SelectedItems[0].SubItems[2].Text = this._SelectedMountPoint.MountPointName;
+                    lstVolume.SelectedItems[0].SubItems[MOUNTPOINTCOLUMN].Text = this._SelectedMountPoint.MountPointName;
                     this.SetVolumeContextMenuState();
                 }
                 catch (Exception ex)
