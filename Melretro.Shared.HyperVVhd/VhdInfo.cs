@@ -51,7 +51,6 @@ namespace Melretro.Shared.HyperVVhd
                 Dictionary<string, string> dosvols = new Dictionary<string, string>();
                 // Rebuilt on every access by querying all volumes, so callers polling this in a
                 // loop see newly mounted volumes.
-                dosvols = new Dictionary<string, string>();
                 using (var volumes = Utility.ExecuteWql("select * from Win32_Volume"))
                 {
                     foreach (ManagementObject volume in volumes)

@@ -75,7 +75,7 @@ namespace Melretro.Shared.HyperVVhd
 					StringBuilder sb = new StringBuilder( (int) result );
 					// The result counts the NUL separators and terminators too. They are skipped
 					// here, so only visible characters are returned.
-					for (int i = 0; i < ((int) result); i++ )
+					for (int i = 0; i < result; i++ )
 					{
 						if( dosDevice[i] != 0 )
 						{
