@@ -69,7 +69,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
 
         // Respond to a single click by setting the sort column and 
         // sort order.
-        public void Compare( Int32 column, ListView listView )
+        public void SortBy( Int32 column, ListView listView )
         {
             // Clicking the same column toggles direction. A new column always starts ascending.
             if( column == SortColumn )

@@ -549,7 +549,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
         /// <param name="e">The <see cref="System.Windows.Forms.ColumnClickEventArgs"/> instance containing the event data.</param>
         private void lstVHD_ColumnClick(object sender, ColumnClickEventArgs e)
         {
-            this._VHDColumnSorter.Compare(e.Column, this.lstVHD);
+            this._VHDColumnSorter.SortBy(e.Column, this.lstVHD);
         }
 
         /// <summary>
@@ -559,7 +559,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
         /// <param name="e">The <see cref="System.Windows.Forms.ColumnClickEventArgs"/> instance containing the event data.</param>
         private void lstVolume_ColumnClick(object sender, ColumnClickEventArgs e)
         {
-            this._VolumeColumnSorter.Compare(e.Column, this.lstVolume);
+            this._VolumeColumnSorter.SortBy(e.Column, this.lstVolume);
         }
 
         /// <summary>
@@ -910,7 +910,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             this.hyperVBackupToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.performanceWindowsBackupToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuAbout = new System.Windows.Forms.ToolStripMenuItem();
-            this.pictureBox1 = new System.Windows.Forms.PictureBox();
+            this.picBanner = new System.Windows.Forms.PictureBox();
             this.mnu.SuspendLayout();
             this.menuStrip1.SuspendLayout();
             this.splitContainer1.Panel1.SuspendLayout();
@@ -920,7 +920,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             this.mnuStripVolume.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.picWaitVhd)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.picWaitVolume)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.picBanner)).BeginInit();
             this.SuspendLayout();
             // 
             // mnu
@@ -1330,15 +1330,15 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             this.mnuAbout.Text = "&About";
             this.mnuAbout.Click += new System.EventHandler(this.mnuAbout_Click);
             // 
-            // pictureBox1
+            // picBanner
             // 
-            this.pictureBox1.Image = Melretro.Windows.HyperVVhd.Explorer.Properties.Resources.BrandName;
-            this.pictureBox1.Location = new System.Drawing.Point(896, 0);
-            this.pictureBox1.Name = "pictureBox1";
-            this.pictureBox1.Size = new System.Drawing.Size(75, 24);
-            this.pictureBox1.TabIndex = 5;
-            this.pictureBox1.TabStop = false;
-            this.pictureBox1.Click += new System.EventHandler(this.picBanner_Click);
+            this.picBanner.Image = Melretro.Windows.HyperVVhd.Explorer.Properties.Resources.BrandName;
+            this.picBanner.Location = new System.Drawing.Point(896, 0);
+            this.picBanner.Name = "picBanner";
+            this.picBanner.Size = new System.Drawing.Size(75, 24);
+            this.picBanner.TabIndex = 5;
+            this.picBanner.TabStop = false;
+            this.picBanner.Click += new System.EventHandler(this.picBanner_Click);
             // 
             // frmAttach
             // 
@@ -1346,7 +1346,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = Color.FromArgb(66, 113, 195);
             this.ClientSize = new System.Drawing.Size(971, 256);
-            this.Controls.Add(this.pictureBox1);
+            this.Controls.Add(this.picBanner);
             this.Controls.Add(this.mnu);
             this.Controls.Add(this.splitContainer1);
             this.Controls.Add(this.menuStrip1);
@@ -1371,7 +1371,7 @@ namespace Melretro.Windows.HyperVVhd.Explorer
             this.mnuStripVolume.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.picWaitVhd)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.picWaitVolume)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.picBanner)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
 
@@ -1453,6 +1453,6 @@ namespace Melretro.Windows.HyperVVhd.Explorer
         private System.Windows.Forms.ColumnHeader columnHeader7;
         private System.Windows.Forms.ColumnHeader columnHeader4;
         private System.Windows.Forms.Label lblVolumeHeading;
-        private System.Windows.Forms.PictureBox pictureBox1;
+        private System.Windows.Forms.PictureBox picBanner;
     }
 }
