@@ -143,11 +143,11 @@ namespace Melretro.Shared.HyperVVhd
         /// <summary>
         /// Create the shell integration registry
         /// </summary>
-        public static void setRegistry(RegistryKey path)
+        public static void setRegistry(RegistryKey uninstallKey)
         {                     
             try
             {
-                string iloc = (string)path.GetValue("InstallLocation");
+                string installLocation = (string)uninstallKey.GetValue("InstallLocation");
                 // Each CreateSubKey builds one level of the path; only the Command keys get a
                 // default value.
                 RegistryKey vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd");
@@ -157,17 +157,17 @@ namespace Melretro.Shared.HyperVVhd
                 // The empty value name sets the key's default, which Explorer runs with %1
                 // replaced by the quoted file path. The program's path is quoted too, as the
                 // install location and the program's name hold spaces.
-                string attachvhdfilecommand = "\"" + iloc + "\\BelvoFen Hyper-V VHD Console\" -s -a -f \"%1\"";
+                string attachvhdfilecommand = "\"" + installLocation + "\\BelvoFen Hyper-V VHD Console\" -s -a -f \"%1\"";
                 vhdextension.SetValue("", attachvhdfilecommand);
 
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Detach");
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Detach\\Command");
-                string dettachvhdfilecommand = "\"" + iloc + "\\BelvoFen Hyper-V VHD Console\" -s -d -f \"%1\"";
-                vhdextension.SetValue("", dettachvhdfilecommand);
+                string detachvhdfilecommand = "\"" + installLocation + "\\BelvoFen Hyper-V VHD Console\" -s -d -f \"%1\"";
+                vhdextension.SetValue("", detachvhdfilecommand);
 
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Explore");
                 vhdextension = Registry.ClassesRoot.CreateSubKey(".vhd\\shell\\VHD Explore\\Command");
-                string explorevhdfilecommand = "\"" + iloc + "\\BelvoFen Hyper-V VHD Console\" -s -e -f \"%1\"";
+                string explorevhdfilecommand = "\"" + installLocation + "\\BelvoFen Hyper-V VHD Console\" -s -e -f \"%1\"";
                 vhdextension.SetValue("", explorevhdfilecommand);
             }
             catch (Exception)
@@ -187,15 +187,15 @@ namespace Melretro.Shared.HyperVVhd
             {
                 // The native uninstall key is checked first, then the 32-bit view under
                 // Wow6432Node.
-                RegistryKey envkey = null;
+                RegistryKey uninstallKey = null;
                 // set the shell integration registry tag values.
-                if((envkey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Belvofen-VHD-Explorer")) != null)
+                if((uninstallKey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Belvofen-VHD-Explorer")) != null)
                 {
-                     setRegistry(envkey);
+                     setRegistry(uninstallKey);
                 }
-                else if ((envkey = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Belvofen-VHD-Explorer")) != null)
+                else if ((uninstallKey = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Belvofen-VHD-Explorer")) != null)
                 {
-                     setRegistry(envkey);
+                     setRegistry(uninstallKey);
                 }
                 else
                 {

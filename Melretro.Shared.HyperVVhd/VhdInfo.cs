@@ -234,20 +234,20 @@ namespace Melretro.Shared.HyperVVhd
                 driveLetters.Add(driveLetter.ToString() + ":");
             }
 
-            string driveLetter2;
+            string usedDriveLetter;
 
             // Query for used/in-use drive letters in the system.
             using (var logicalDrives = Utility.ExecuteWql("select Name from Win32_LogicalDisk"))
             {
                 foreach (ManagementObject logicalDrive in logicalDrives)
                 {
-                    driveLetter2 = logicalDrive["Name"].ToString();
+                    usedDriveLetter = logicalDrive["Name"].ToString();
 
                     // A letter in use is kept only when it appears inside driveLetterToBeIncluded;
                     // null or empty removes every used letter.
-                    if (string.IsNullOrEmpty(driveLetterToBeIncluded) || driveLetterToBeIncluded.IndexOf(driveLetter2, StringComparison.CurrentCultureIgnoreCase) == -1)
+                    if (string.IsNullOrEmpty(driveLetterToBeIncluded) || driveLetterToBeIncluded.IndexOf(usedDriveLetter, StringComparison.CurrentCultureIgnoreCase) == -1)
                     {
-                        driveLetters.Remove(logicalDrive["Name"].ToString());
+                        driveLetters.Remove(usedDriveLetter);
                     }
                 }
             }
