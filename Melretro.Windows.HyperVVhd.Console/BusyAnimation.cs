@@ -15,7 +15,7 @@ namespace Melretro.Windows.HyperVVhd.Console
         {
             _Worker = new BackgroundWorker();
             _Worker.WorkerSupportsCancellation = true;
-            _Worker.DoWork += (f, g) =>
+            _Worker.DoWork += (sender, e) =>
             {
                 // The column is captured once, so every frame and the final blank land on the same
                 // cell, just after the caller's text.
@@ -24,8 +24,8 @@ namespace Melretro.Windows.HyperVVhd.Console
                 // about a second to be noticed.
                 while(!_Worker.CancellationPending)
                 {
-                    var prog = new[] {'|', '/', '-', '\\'};
-                    foreach (var frame in prog)
+                    var frames = new[] {'|', '/', '-', '\\'};
+                    foreach (var frame in frames)
                     {
                         System.Console.CursorLeft = left;
                         System.Console.Write(frame);
